@@ -76,7 +76,7 @@ public sealed class CaptureOrchestrator : IDisposable
         catch (Exception ex) { Fail(ex.Message); }
     }
 
-    private List<string> BuildArgs(WaveFormat? desktop)
+    internal List<string> BuildArgs(WaveFormat? desktop)
     {
         var a = new List<string>
         {
