@@ -14,7 +14,9 @@ public class CaptureTests
         string path = Path.Combine(dir, "ffmpeg-testsrc");
         File.WriteAllText(path, "#!/usr/bin/env bash\nargs=()\nfor a in \"$@\"; do\n  case \"$a\" in ddagrab=*) args+=(\"testsrc2=size=320x240:rate=30,format=bgra\") ;; *) args+=(\"$a\") ;; esac\ndone\n"
                                 + $"exec '{TestUtil.Ffmpeg()}' \"${{args[@]}}\"\n");
+#pragma warning disable CA1416 // these tests run on Linux, where ffmpeg has no desktop duplication
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+#pragma warning restore CA1416
         return path;
     }
 
