@@ -27,11 +27,11 @@ public class CaptureTests
         var s = TestUtil.Settings(dir);
         s.BufferLengthSeconds = 5; s.Framerate = 30;
         using var cap = new CaptureOrchestrator(s, FfmpegWithTestPicture(dir), EncoderDetector.Candidates.Last());
-        var states = new List<ClipperState>();
+        var events = new List<string>();
         ClipSavedEventArgs? saved = null;
         string? error = null;
-        cap.StateChanged += (_, st) => { lock (states) states.Add(st); };
-        cap.ClipSaved += (_, e) => saved = e;
+        cap.StateChanged += (_, st) => { lock (events) events.Add(st.ToString()); };
+        cap.ClipSaved += (_, e) => { saved = e; lock (events) events.Add("ClipSaved"); };
         cap.ErrorOccurred += (_, m) => error = m;
 
         cap.Start();
@@ -54,7 +54,8 @@ public class CaptureTests
         cap.Stop();
         Assert.Equal(ClipperState.Idle, cap.State);
         Assert.Null(cap.ArmedSince);
-        lock (states) Assert.Equal(new[] { ClipperState.Arming, ClipperState.Armed, ClipperState.Saving, ClipperState.Armed, ClipperState.Idle }, states);
+        // Armed again before ClipSaved, so the window's recording state doesn't cover the saved notice.
+        lock (events) Assert.Equal(new[] { "Arming", "Armed", "Saving", "Armed", "ClipSaved", "Idle" }, events);
     }
 
     [Fact]

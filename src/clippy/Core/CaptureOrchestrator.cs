@@ -181,12 +181,14 @@ public sealed class CaptureOrchestrator : IDisposable
 
     /// <summary>
     /// Joins the newest segments that cover BufferLengthSeconds into SaveFolder/clippy_DATE[_tag].mp4,
-    /// raises ClipSaved (or ErrorOccurred) and returns to Armed.
+    /// returns to Armed, then raises ClipSaved (or ErrorOccurred).
     /// </summary>
     public async Task SaveClipAsync(string? tag = null)
     {
         if (State != ClipperState.Armed) return;
         SetState(ClipperState.Saving);
+        ClipSavedEventArgs? saved = null;
+        string error = "";
         try
         {
             // The newest segment is the one ffmpeg is writing now: it holds the last seconds.
@@ -210,13 +212,13 @@ public sealed class CaptureOrchestrator : IDisposable
             double seconds = ArmedSince is DateTime since
                 ? Math.Min(_s.BufferLengthSeconds, (DateTime.Now - since).TotalSeconds) : _s.BufferLengthSeconds;
             AutoClipEngine.Log($"capture: saved {path}");
-            ClipSaved?.Invoke(this, new ClipSavedEventArgs
-            {
-                FileName = name, SizeBytes = new FileInfo(path).Length, ApproxDuration = TimeSpan.FromSeconds(seconds)
-            });
+            saved = new ClipSavedEventArgs { FileName = name, SizeBytes = new FileInfo(path).Length, ApproxDuration = TimeSpan.FromSeconds(seconds) };
         }
-        catch (Exception ex) { AutoClipEngine.Log("capture: " + ex.Message); ErrorOccurred?.Invoke(this, ex.Message); }
-        finally { if (State == ClipperState.Saving) SetState(ClipperState.Armed); }
+        catch (Exception ex) { error = ex.Message; AutoClipEngine.Log("capture: " + error); }
+        // Back to Armed first, so that the window's recording state doesn't cover the saved notice.
+        if (State == ClipperState.Saving) SetState(ClipperState.Armed);
+        if (saved != null) ClipSaved?.Invoke(this, saved);
+        else ErrorOccurred?.Invoke(this, error);
     }
 
     private static string TagSuffix(string? tag)
@@ -252,7 +254,8 @@ public sealed class CaptureOrchestrator : IDisposable
         try { _loopback?.StopRecording(); _loopback?.Dispose(); } catch { }
         _pumpCts = null; _loopback = null;
         // The segments are MPEG-TS, which needs no closing: killing ffmpeg loses nothing.
-        try { if (p is { HasExited: false }) p.Kill(true); } catch { }
+        // Waiting for it to end frees its segment files for the next Start.
+        try { if (p is { HasExited: false }) { p.Kill(true); p.WaitForExit(2000); } } catch { }
     }
 
     private void SetState(ClipperState s)
