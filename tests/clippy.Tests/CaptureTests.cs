@@ -12,7 +12,7 @@ public class CaptureTests
     private static string FfmpegWithTestPicture(string dir)
     {
         string path = Path.Combine(dir, "ffmpeg-testsrc");
-        File.WriteAllText(path, "#!/usr/bin/env bash\nargs=()\nfor a in \"$@\"; do\n  case \"$a\" in ddagrab=*) args+=(\"testsrc2=size=320x240:rate=30,format=bgra\") ;; *) args+=(\"$a\") ;; esac\ndone\n"
+        File.WriteAllText(path, "#!/usr/bin/env bash\nargs=()\nfor a in \"$@\"; do\n  case \"$a\" in ddagrab=*) args+=(\"testsrc2=size=320x240:rate=30,realtime,format=bgra\") ;; *) args+=(\"$a\") ;; esac\ndone\n"
                                 + $"exec '{TestUtil.Ffmpeg()}' \"${{args[@]}}\"\n");
 #pragma warning disable CA1416 // these tests run on Linux, where ffmpeg has no desktop duplication
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -37,7 +37,7 @@ public class CaptureTests
         cap.Start();
         Assert.True(await TestUtil.WaitUntil(() => cap.State == ClipperState.Armed), error);
         Assert.NotNull(cap.ArmedSince);
-        await Task.Delay(7000);
+        await Task.Delay(13000);
         await cap.SaveClipAsync("double kill");
 
         Assert.Null(error);
@@ -49,6 +49,9 @@ public class CaptureTests
         var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{clip}\"") { RedirectStandardOutput = true })!;
         double seconds = double.Parse(probe.StandardOutput.ReadToEnd(), System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(seconds, 5, 9);
+        // Older segments than a clip can use are dropped while recording.
+        Assert.False(File.Exists(Path.Combine(s.BufferDir, "seg00000000.ts")));
+        Assert.InRange(Directory.GetFiles(s.BufferDir, "seg*.ts").Length, 4, 7);
         Assert.Equal(ClipperState.Armed, cap.State);
 
         cap.Stop();
@@ -90,7 +93,6 @@ public class CaptureTests
         Assert.Contains("[1:a][2:a]amix=inputs=2", args);
         Assert.Contains("scale=-2:'min(1080,ih)'", args);
         Assert.Contains("-c:v h264_nvenc -preset p4 -rc vbr -cq 30", args);
-        Assert.Contains("-segment_wrap 34", args);
 
         s.DownscaleTo1080 = false; s.CaptureAudio = false;
         string cpu = string.Join(' ', new CaptureOrchestrator(s, "ffmpeg", EncoderDetector.Candidates.Last()).BuildArgs(null));

@@ -120,8 +120,8 @@ public sealed class CaptureOrchestrator : IDisposable
         a.AddRange(new[]
         {
             "-force_key_frames", $"expr:gte(t,n_forced*{SegmentSeconds})",
-            "-f", "segment", "-segment_time", SegmentSeconds.ToString(), "-segment_wrap", (SegmentCount + 3).ToString(),
-            "-reset_timestamps", "1", "-segment_format", "mpegts", Path.Combine(_s.BufferDir, "seg%03d.ts")
+            "-f", "segment", "-segment_time", SegmentSeconds.ToString(), "-reset_timestamps", "1", "-segment_format", "mpegts",
+            Path.Combine(_s.BufferDir, "seg%08d.ts")
         });
         return a;
     }
@@ -169,6 +169,8 @@ public sealed class CaptureOrchestrator : IDisposable
                 if (line.StartsWith("frame="))
                 {
                     if (p == _proc && State == ClipperState.Arming) { ArmedSince = DateTime.Now; SetState(ClipperState.Armed); }
+                    // The buffer rolls: segments older than what a clip can use are dropped.
+                    foreach (var old in Segments().SkipLast(SegmentCount + 2)) try { old.Delete(); } catch { }
                 }
                 else if (line.Length > 0) { _lastMessage = line; AutoClipEngine.Log("ffmpeg: " + line); }
             }
@@ -192,8 +194,7 @@ public sealed class CaptureOrchestrator : IDisposable
         try
         {
             // The newest segment is the one ffmpeg is writing now: it holds the last seconds.
-            var segments = new DirectoryInfo(_s.BufferDir).GetFiles("seg*.ts")
-                .OrderBy(f => f.LastWriteTimeUtc).TakeLast(SegmentCount).ToList();
+            var segments = Segments().TakeLast(SegmentCount).ToList();
             if (segments.Count == 0) throw new InvalidOperationException("the replay buffer is still empty");
             string list = Path.Combine(_s.BufferDir, "concat.txt");
             File.WriteAllLines(list, segments.Select(f => $"file '{f.FullName.Replace("'", @"'\''")}'"));
@@ -220,6 +221,10 @@ public sealed class CaptureOrchestrator : IDisposable
         if (saved != null) ClipSaved?.Invoke(this, saved);
         else ErrorOccurred?.Invoke(this, error);
     }
+
+    /// <summary>The buffer's segments, oldest first: their numbers count up from Start.</summary>
+    private IEnumerable<FileInfo> Segments() =>
+        new DirectoryInfo(_s.BufferDir).GetFiles("seg*.ts").OrderBy(f => f.Name, StringComparer.Ordinal);
 
     private static string TagSuffix(string? tag)
     {
