@@ -51,6 +51,8 @@ public sealed class DayZLogIntegration : GameIntegrationBase
 
     public override Task<string> ProbeAsync()
     {
+        // A broken pattern is the dialog's error to show, not an unreadable log.
+        var patterns = Patterns();
         try
         {
             if (!Directory.Exists(Settings.DayzLogDir)) return Task.FromResult("Log folder not found: " + Settings.DayzLogDir);
@@ -60,7 +62,6 @@ public sealed class DayZLogIntegration : GameIntegrationBase
             using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var reader = new StreamReader(fs))
                 lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            var patterns = Patterns();
             int matching = lines.Count(l => patterns.Any(p => p.IsMatch(l)));
             return Task.FromResult($"Newest log: {Path.GetFileName(file)}, {lines.Length} line(s), {matching} matching your patterns"
                                    + (lines.Length > 0 ? $"; last: \"{lines[^1]}\"" : ""));

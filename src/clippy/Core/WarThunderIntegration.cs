@@ -48,11 +48,12 @@ public sealed class WarThunderIntegration : GameIntegrationBase
 
     public override async Task<string> ProbeAsync()
     {
+        // A broken regex is the dialog's error to show, not an unreachable game.
+        var regex = new Regex(Settings.WarThunderTriggerRegex, RegexOptions.IgnoreCase);
         try
         {
             var (evt, dmg) = await ReadAsync(0, 0, CancellationToken.None);
             var all = evt.Concat(dmg).ToList();
-            var regex = new Regex(Settings.WarThunderTriggerRegex, RegexOptions.IgnoreCase);
             return $"War Thunder API answered at {Settings.WarThunderUrl}: {all.Count} HUD message(s), "
                    + $"{all.Count(m => regex.IsMatch(m.Msg))} matching the trigger regex"
                    + (all.Count > 0 ? $"; last: \"{all.MaxBy(m => m.Time)!.Msg}\"" : "");
