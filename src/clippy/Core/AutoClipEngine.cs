@@ -50,7 +50,7 @@ public sealed class AutoClipEngine : GameIntegrationBase
     protected override async Task PollAsync(CancellationToken ct)
     {
         string text = await ReadScreenAsync();
-        string? hit = Keywords().FirstOrDefault(k => text.Contains(k, StringComparison.OrdinalIgnoreCase));
+        string? hit = KeywordsIn(text).FirstOrDefault();
         SetStatus(hit is null ? "watching the screen" : "saw \"" + hit + "\"");
         if (hit is not null && !ct.IsCancellationRequested) Fire(hit);
     }
@@ -60,7 +60,7 @@ public sealed class AutoClipEngine : GameIntegrationBase
         try
         {
             string text = (await ReadScreenAsync()).Trim();
-            var hits = Keywords().Where(k => text.Contains(k, StringComparison.OrdinalIgnoreCase)).ToList();
+            var hits = KeywordsIn(text).ToList();
             string shown = text.Length > 200 ? text[..200] + "…" : text;
             return $"OCR of the {Settings.AutoClipRegion} region read {text.Length} characters: \"{shown}\"\n"
                    + (hits.Count > 0 ? "keywords found: " + string.Join(", ", hits) : "no keyword found");
@@ -68,8 +68,10 @@ public sealed class AutoClipEngine : GameIntegrationBase
         catch (Exception ex) { return "OCR failed: " + ex.Message.Split('\n')[0]; }
     }
 
-    private IEnumerable<string> Keywords() =>
-        Settings.AutoClipKeywords.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    /// <summary>The keywords of AutoClipKeywords that the text holds, in any case.</summary>
+    private IEnumerable<string> KeywordsIn(string text) =>
+        Settings.AutoClipKeywords.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(k => text.Contains(k, StringComparison.OrdinalIgnoreCase));
 
     private async Task<string> ReadScreenAsync()
     {

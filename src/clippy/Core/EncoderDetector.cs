@@ -26,7 +26,8 @@ public static class EncoderDetector
     public static async Task<List<EncoderOption>> DetectAsync(string ffmpeg, bool testEncode)
     {
         var (_, listing) = await FfmpegLocator.RunAsync(ffmpeg, new[] { "-hide_banner", "-encoders" });
-        var listed = Candidates.Where(c => listing.Split('\n').Any(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) == c.Name)).ToList();
+        var names = listing.Split('\n').Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)).ToHashSet();
+        var listed = Candidates.Where(c => names.Contains(c.Name)).ToList();
         if (!testEncode) return listed;
         var working = new List<EncoderOption>();
         foreach (var c in listed)
