@@ -32,6 +32,7 @@ public class SettingsTests
             var loaded = AppSettings.Load(Path.Combine(dir, name));
             Assert.Equal(JsonSerializer.Serialize(defaults), JsonSerializer.Serialize(loaded));
             Assert.Equal("auto", loaded.IntegrationMode);
+            Assert.Equal(20, loaded.AutoClipCooldownSec);
         }
     }
 

@@ -44,7 +44,7 @@ public sealed class AppSettings
     /// <summary>full, top, center or bottom.</summary>
     public string AutoClipRegion { get; set; } = "";
     public int AutoClipIntervalMs { get; set; }
-    public int AutoClipCooldownSec { get; set; }
+    public int AutoClipCooldownSec { get; set; } = 20;
     public string WarThunderUrl { get; set; } = "";
     public int WarThunderPollMs { get; set; }
     public string WarThunderTriggerRegex { get; set; } = "";

@@ -40,9 +40,10 @@ public abstract class GameIntegrationBase : IGameIntegration
     {
         if (_cts != null) return;
         _cts = new CancellationTokenSource();
+        var ct = _cts.Token;
         OnStart();
         SetStatus("starting");
-        _ = RunAsync(_cts.Token);
+        _ = Task.Run(() => RunAsync(ct));
     }
 
     public void Stop()
