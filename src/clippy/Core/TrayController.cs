@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace clippy.Core;
@@ -15,6 +16,8 @@ public sealed class TrayController : IDisposable
     /// </summary>
     private readonly Action _onShow, _onSave, _onArmToggle, _onExit;
     private bool _armed;
+
+    [DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr hIcon);
 
     public TrayController(Action onShow, Action onSave, Action onArmToggle, Action onExit)
     {
@@ -40,7 +43,9 @@ public sealed class TrayController : IDisposable
     public void SetArmed(bool armed)
     {
         _armed = armed;
+        var old = _icon.Icon;
         _icon.Icon = MakeIcon(armed);
+        old?.Dispose();
         _icon.Text = armed ? "clippy - RECORDING" : "clippy - ready";
     }
 
@@ -65,16 +70,23 @@ public sealed class TrayController : IDisposable
         using var white = new Pen(Color.White, 1.6f);
         g.DrawEllipse(white, 8, 12, 7, 7);     // left eye
         g.DrawEllipse(white, 17, 12, 7, 7);    // right eye
-        g.FillEllipse(new SolidBrush(accent), 10.5f, 14.5f, 2f, 2f);
-        g.FillEllipse(new SolidBrush(accent), 19.5f, 14.5f, 2f, 2f);
-        if (armed) g.FillEllipse(new SolidBrush(Color.FromArgb(255, 60, 90)), 22, 2, 8, 8); // rec dot
-        // GetHicon creates a native handle that Icon.FromHandle does not take ownership of.
-        return Icon.FromHandle(bmp.GetHicon());
+        using var pupil = new SolidBrush(accent);
+        g.FillEllipse(pupil, 10.5f, 14.5f, 2f, 2f);
+        g.FillEllipse(pupil, 19.5f, 14.5f, 2f, 2f);
+        using var rec = new SolidBrush(Color.FromArgb(255, 60, 90));
+        if (armed) g.FillEllipse(rec, 22, 2, 8, 8); // rec dot
+        // GetHicon creates a native handle that Icon.FromHandle does not take ownership of, so the
+        // icon returned is an owned copy and that handle is destroyed.
+        IntPtr hicon = bmp.GetHicon();
+        using var unowned = Icon.FromHandle(hicon);
+        var icon = (Icon)unowned.Clone();
+        DestroyIcon(hicon);
+        return icon;
     }
 
     public void Dispose()
     {
         // Hidden before disposal so the icon is removed from the tray.
-        try { _icon.Visible = false; _icon.Dispose(); } catch { }
+        try { _icon.Visible = false; _icon.Icon?.Dispose(); _icon.Dispose(); } catch { }
     }
 }

@@ -309,8 +309,8 @@ public partial class MainWindow : Window
     /// <summary>The mode to actually run right now — a concrete mode, or what auto-detect currently resolved to.</summary>
     private string EffectiveMode() => _settings.IntegrationMode == "auto" ? _effectiveMode : _settings.IntegrationMode;
 
-    /// <summary>What to label the mode in status text: explicit name, or "Auto (detected)".</summary>
-    private string ModeDisplay() => _settings.IntegrationMode == "auto" ? "Auto (" + _detectedName + ")" : ModeName(_settings.IntegrationMode);
+    /// <summary>What to label the mode in status text: explicit name, or the game auto-detect found.</summary>
+    private string ModeDisplay() => _settings.IntegrationMode == "auto" ? _detectedName : ModeName(_settings.IntegrationMode);
 
     private static string ModeName(string m) => m switch
     {
