@@ -1,5 +1,3 @@
-using clippy.Core;
-
 namespace clippy.UI.Mascot;
 
 /// <summary>
