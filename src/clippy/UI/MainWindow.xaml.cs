@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private IGameIntegration? _integ;
     private SharingService? _sharing;
     private SavedOverlayWindow? _overlay;
-    private	bool _reallyExit;       // set once the app is really exiting
+    private bool _reallyExit;       // set once the app is really exiting
     /// <summary>The mode inferred from the most recent foreground-window detection while in "auto" mode.</summary>
     private string _effectiveMode = "ocr";      // fallback when the foreground can't tell us
     private string _detectedName = "auto";
@@ -34,8 +34,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         _settings = AppSettings.Load();
-        System.IO.Directory.CreateDirectory(_settings.SaveFolder);
-        System.IO.Directory.CreateDirectory(_settings.BufferDir);
+        Directory.CreateDirectory(_settings.SaveFolder);
+        Directory.CreateDirectory(_settings.BufferDir);
 
         InitializeComponent();
 
@@ -88,10 +88,9 @@ public partial class MainWindow : Window
             // Forced encoder lookup order: a detected encoder with that name, then a known
             // candidate even if not detected, then the first detected one, then the last
             // candidate.
-            EncoderOption forced = encoders.FirstOrDefault(o => o.Name == _settings.EncoderName)
-                                 ?? EncoderDetector.Candidates.FirstOrDefault(o => o.Name == _settings.EncoderName)
-                                 ?? (encoders.Count > 0 ? encoders[0] : EncoderDetector.Candidates.Last());
-            chosen = forced;
+            chosen = encoders.FirstOrDefault(o => o.Name == _settings.EncoderName)
+                     ?? EncoderDetector.Candidates.FirstOrDefault(o => o.Name == _settings.EncoderName)
+                     ?? (encoders.Count > 0 ? encoders[0] : EncoderDetector.Candidates.Last());
         }
         else
         {
@@ -188,7 +187,7 @@ public partial class MainWindow : Window
     // Sharing (temporary P2P link to a friend)
     // ---------------------------------------------------------------
 
-    private async System.Threading.Tasks.Task InitSharingAsync()
+    private async Task InitSharingAsync()
     {
         try
         {
@@ -198,9 +197,9 @@ public partial class MainWindow : Window
 
             // automated validation hook: share an existing file on startup if asked
             string? testShare = Environment.GetEnvironmentVariable("CLIPPY_TEST_SHARE");
-            if (!string.IsNullOrWhiteSpace(testShare) && System.IO.File.Exists(testShare))
+            if (!string.IsNullOrWhiteSpace(testShare) && File.Exists(testShare))
             {
-                _ = System.Threading.Tasks.Task.Delay(2500).ContinueWith(_ =>
+                _ = Task.Delay(2500).ContinueWith(_ =>
                     Dispatcher.BeginInvoke(() => ShareClip(testShare)));
             }
         }
@@ -233,7 +232,7 @@ public partial class MainWindow : Window
                 BubbleText.Text += "\n" + st.Link;
                 // Clipboard access can throw when another process holds it; failure just skips the
                 // copy and balloon.
-                try { System.Windows.Clipboard.SetText(st.Link ?? ""); _tray?.ShowBalloon("clippy share", "Link copied — paste it to a friend", 2200); } catch { }
+                try { Clipboard.SetText(st.Link ?? ""); _tray?.ShowBalloon("clippy share", "Link copied — paste it to a friend", 2200); } catch { }
                 break;
             case "connected":
                 SetBubble("Clip says:", "Friend connected — sending the clip…");
@@ -260,7 +259,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task DoSaveAsync(string? tag = null)
+    private async Task DoSaveAsync(string? tag = null)
     {
         if (_cap is null) { return; }
         // Saving is refused unless fully armed; Arming or Saving also reach this message.
@@ -294,7 +293,7 @@ public partial class MainWindow : Window
         AutoLabel.Text = "Auto (" + modeLbl + "): " + (on ? "on" : "off");
         AutoGlyph.Text = on ? "●" : "○";
         // The off colour matches the Idle arm glyph colour.
-        AutoGlyph.Foreground = (Brush)(on ? (SolidColorBrush)FindResource("GreenBrush") : new SolidColorBrush(Color.FromRgb(0x9F, 0xE0, 0xA2)));
+        AutoGlyph.Foreground = on ? (Brush)FindResource("GreenBrush") : new SolidColorBrush(Color.FromRgb(0x9F, 0xE0, 0xA2));
         AutoText.Text = on ? "auto (" + modeLbl + "): ready" : "auto: off";
     }
 
@@ -424,7 +423,7 @@ public partial class MainWindow : Window
         }
         catch { }
         // after the saved flash, fall back to the right idle/recording state
-        _ = System.Threading.Tasks.Task.Delay(2200).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
+        _ = Task.Delay(2200).ContinueWith(_ => Dispatcher.BeginInvoke(() =>
         {
             Mascot.SetState(ResolveIdleState());
         }));
@@ -435,9 +434,9 @@ public partial class MainWindow : Window
     private void OnError(string msg)
     {
         Mascot.SetState(MascotState.Error);
-        SetBubble("Clip says:", "Yikes, an error: " + SplitMessage(msg));
-        SetStatusText("⚠ ERROR", SplitMessage(msg));
-        _tray?.ShowBalloon("clippy error", SplitMessage(msg), 2200);
+        SetBubble("Clip says:", "Yikes, an error: " + ShortMessage(msg));
+        SetStatusText("⚠ ERROR", ShortMessage(msg));
+        _tray?.ShowBalloon("clippy error", ShortMessage(msg), 2200);
         // Refreshes the list after an error too, since a failed save may still have changed the
         // folder.
         RefreshClips();
@@ -447,7 +446,7 @@ public partial class MainWindow : Window
     /// Keeps only the first line, capped at 110 chars plus an ellipsis; a 150-char first line shows
     /// 110 chars and "…". Null or empty gives "".
     /// </summary>
-    private static string SplitMessage(string m) => string.IsNullOrEmpty(m) ? "" : (m.Split('\n')[0].Length > 110 ? m.Split('\n')[0][..110] + "…" : m.Split('\n')[0]);
+    private static string ShortMessage(string m) => string.IsNullOrEmpty(m) ? "" : (m.Split('\n')[0].Length > 110 ? m.Split('\n')[0][..110] + "…" : m.Split('\n')[0]);
 
     private void SetStatusText(string state, string sub)
     {
@@ -570,7 +569,7 @@ public partial class MainWindow : Window
                 _integ?.Stop();
                 _cap.Stop();
                 // Blocks the UI thread for 150 ms between Stop and Start.
-                System.Threading.Thread.Sleep(150);
+                Thread.Sleep(150);
                 _cap.Start();
             }
             else
@@ -612,7 +611,7 @@ public partial class MainWindow : Window
         _integ?.Dispose();
         _sharing?.Stop();
         _tray?.Dispose();
-        System.Windows.Application.Current.Shutdown();
+        Application.Current.Shutdown();
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
