@@ -272,17 +272,17 @@ public sealed class SharingService
         // username "8200".
         long expiry = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (long)ttl.TotalSeconds;
         string user = expiry.ToString();
-        using var hmac = new System.Security.Cryptography.HMACSHA1(Encoding.UTF8.GetBytes(secret));
+        using var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(secret));
         string cred = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(user)));
         return (user, cred);
     }
 
     private static string NewCode()
     {
-        const string code = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         var sb = new StringBuilder();
         // A cryptographic RNG keeps codes from being predicted from earlier ones.
-        for (int i = 0; i < 5; i++) sb.Append(code[RandomNumberGenerator.GetInt32(code.Length)]);
+        for (int i = 0; i < 5; i++) sb.Append(alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]);
         return sb.ToString();
     }
 }
